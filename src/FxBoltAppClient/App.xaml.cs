@@ -8,11 +8,11 @@ namespace FxBoltAppClient
     using System.Windows;
     using System.Windows.Threading;
     using System.Runtime.ExceptionServices;
-    using static RockyGlobal.Global;
+    using static ObterexGlobal.Global;
     using System.Diagnostics;
     using System.Threading.Tasks;
 
-    using RockyGlobal;
+    using ObterexGlobal;
     using ViewModel;
     using QuariRia;
     using TelteVio;
@@ -31,7 +31,7 @@ namespace FxBoltAppClient
 
         public static RockyModel rockyModel = new RockyModel();
         public static QuariRiager quariRiager = new QuariRiager(AppLogPrefix);
-        public static RockyAsyncClientTcp rockySockClientTcp = new RockyAsyncClientTcp();
+        public static ObterexAsyncClientTcp rockySockClientTcp = new ObterexAsyncClientTcp();
 
         public static MainWindow mainWindow = null;
         public static LoginWindow loginWindow = null;
@@ -58,7 +58,9 @@ namespace FxBoltAppClient
 
             // Handlers are set before base.OnStartup, which creates the StartupUri window.
             quariRiager.handlerCustomLog = new QuariRiager.onCustomLog(onCustomLog);
-            rockySockClientTcp.handlerCustomEvent = new RockyAsyncClientTcp.onCustomEvent(onCustomEvent);
+            rockySockClientTcp.handlerCustomEvent = new ObterexAsyncClientTcp.onCustomEvent(onCustomEvent);
+            rockySockClientTcp.handlerWriteLine = new ObterexAsyncClientTcp.onWriteLine(quariRiager.WriteLine);
+            rockySockClientTcp.handlerWriteException = new ObterexAsyncClientTcp.onWriteException(quariRiager.WriteException);
 
             base.OnStartup(e);
         }
@@ -100,12 +102,11 @@ namespace FxBoltAppClient
                 // CRLF line ends make the report show line breaks in Windows text viewers.
                 sDump = sDump.Replace("\n", "\r\n");
 
-                // The "hh" format is a 12-hour clock with no year, so 14:07:09 on March 5 gives
-                // "0305020709", and a later crash with the same stamp overwrites that file.
-                var sTime = GetEstTime().ToString("MMddhhmmss");
+                // The stamp has no year, so a crash with the same stamp a year later overwrites
+                // that file.
+                var sTime = GetEstTime().ToString("MMddHHmmss");
                 string filename = string.Concat(GetMTProfileFolder(), AppLogPrefix + "\\Critical_" + sTime + ".txt");
-                // Throws if the logs folder does not exist; the catch below still lets the dialog
-                // appear.
+                Directory.CreateDirectory(GetMTProfileFolder() + AppLogPrefix);
                 File.WriteAllText(filename, sDump);
 
                 System.Diagnostics.Process.Start(filename);

@@ -237,8 +237,8 @@ namespace TelteVio {
                 Socket socket = clientInfo.clientSocket;
                 Int32 nReceived = socket.EndReceive(ar);
                 if (nReceived > 0) {
-                    // Incoming bytes are decoded as ASCII while outgoing text is UTF-8.
-                    clientInfo.sb.Append(Encoding.ASCII.GetString(clientInfo.buffer, 0, nReceived));
+                    // Incoming bytes are UTF-8, as SendJson's outgoing text is.
+                    clientInfo.sb.Append(Encoding.UTF8.GetString(clientInfo.buffer, 0, nReceived));
                     // One read can hold several messages or part of one; each full message up to
                     // <EOF> is taken off the front, and what follows stays in sb for the next
                     // read.
