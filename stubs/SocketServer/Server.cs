@@ -73,19 +73,18 @@ namespace SocketServer {
             Decoder decoder = Encoding.UTF8.GetDecoder();
             byte[] buffer = new byte[1024];
             char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
-            StringBuilder sb = new StringBuilder();
+            // What follows the last <EOF> waits here for the next read.
+            string sText = "";
             try {
                 NetworkStream stream = client.GetStream();
                 int nRead;
                 while ((nRead = stream.Read(buffer, 0, buffer.Length)) > 0) {
-                    sb.Append(chars, 0, decoder.GetChars(buffer, 0, nRead, chars, 0));
-                    string sText = sb.ToString();
+                    sText += new string(chars, 0, decoder.GetChars(buffer, 0, nRead, chars, 0));
                     int nEnd;
                     while ((nEnd = sText.IndexOf("<EOF>")) > -1) {
                         Send(client, Answer(sText.Substring(0, nEnd), sSessionId));
                         sText = sText.Substring(nEnd + 5);
                     }
-                    sb.Clear().Append(sText);
                 }
             } catch (Exception e) {
                 Console.WriteLine("Client " + sSessionId + ": " + e.Message);

@@ -34,7 +34,7 @@ namespace FxBoltAppClient.Tests {
             return nPort;
         }
 
-        internal static string ReadUntil(NetworkStream stream, string sText) {
+        internal static void ReadUntil(NetworkStream stream, string sText) {
             StringBuilder sb = new StringBuilder();
             byte[] buffer = new byte[1024];
             stream.ReadTimeout = 90000;
@@ -43,7 +43,6 @@ namespace FxBoltAppClient.Tests {
                 Assert.True(nRead > 0, "closed before " + sText);
                 sb.Append(Encoding.UTF8.GetString(buffer, 0, nRead));
             }
-            return sb.ToString();
         }
 
         private static void Write(NetworkStream stream, string sText) {
