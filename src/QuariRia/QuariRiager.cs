@@ -113,8 +113,8 @@ namespace QuariRia {
                 }
                 using (StreamWriter sw = File.AppendText(sLogFileName)) {
                     // WriteLine already ends the line, so the extra newline leaves a blank line
-                    // after every entry; the stack argument is not written.
-                    sw.WriteLine(sTime + " [" + sType + "] " + sMessage + "\n");
+                    // after every entry; a stack trace goes on the lines after the message.
+                    sw.WriteLine(sTime + " [" + sType + "] " + sMessage + (string.IsNullOrEmpty(sStack) ? "" : "\n" + sStack) + "\n");
                     sw.Close();
                 }
             } catch(Exception e) {

@@ -95,8 +95,9 @@ namespace TelteVio {
                 return true;
             } catch(Exception e) {
                 this.CallbackWriteException(e.Message, e.StackTrace, 1);
-                // A socket that has thrown can't be reused for connecting, so a fresh one is made
-                // before the next attempt.
+                // A socket that has thrown can't be reused for connecting, so it is closed and a
+                // fresh one is made before the next attempt.
+                this.clientInfo.clientSocket.Close();
                 this.clientInfo.clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 this._bConnectRun = false;
             }
@@ -182,9 +183,11 @@ namespace TelteVio {
         private void CallbackConnect(IAsyncResult ar) {
             try {
                 // A failed connect lands here still unconnected; the host gets a close event, a
-                // fresh socket is made and the connect is tried again from this callback.
+                // fresh socket replaces the closed one and the connect is tried again from this
+                // callback.
                 if (this.clientInfo.clientSocket.Connected == false) {
                     this.NotifyParent("close", "Disconnected code(1)", "0", "");
+                    this.clientInfo.clientSocket.Close();
                     this.clientInfo.clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     this._bConnectRun = false;
 
@@ -272,9 +275,12 @@ namespace TelteVio {
                         if (jReceive["protocol"].ToString() == "disconnect_res")
                             bStopReceive = true;
                     }
-                    // A read of 0 bytes means the peer closed, so no further receive is posted.
                     if (!bStopReceive)
                         socket.BeginReceive(clientInfo.buffer, 0, ClientInfoTcp.BufferSize, SocketFlags.None, new AsyncCallback(CallbackReceive), clientInfo);
+                } else {
+                    // A read of 0 bytes means the peer closed, so the link is closed here too and
+                    // CallbackDisconnect raises the close event.
+                    this.DisconnectFromServer();
                 }
             } catch (Exception e) {
                 this.CallbackWriteException(e.Message, e.StackTrace, 1);

@@ -82,7 +82,7 @@ namespace FxBoltAppClient.Tests {
         }
 
         [Fact]
-        public void RefusedConnectRaisesCloseAndTriesAgain() {
+        public void RefusedConnectTriesAgainAndAClosedLinkRaisesClose() {
             int nPort = FreePort();
             BlockingCollection<JObject> events = new BlockingCollection<JObject>();
             ObterexAsyncClientTcp client = NewClient(events);
@@ -94,6 +94,9 @@ namespace FxBoltAppClient.Tests {
             server.Start(nPort);
             try {
                 Next(events, "open");
+                // The server closing the link ends the read with 0 bytes.
+                server.Stop();
+                Next(events, "close");
             } finally {
                 client.DisconnectFromServer();
                 server.Stop();

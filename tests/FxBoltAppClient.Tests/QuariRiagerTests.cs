@@ -59,7 +59,7 @@ namespace FxBoltAppClient.Tests {
             logger.WriteException("failed", "stack");
             string[] lines = File.ReadAllLines(sFile);
             Assert.Equal(new[] { logger.vmLog.itemsLogs[1].logTime + " [notice] written", "",
-                logger.vmLog.itemsLogs[2].logTime + " [exception] failed", "" }, lines);
+                logger.vmLog.itemsLogs[2].logTime + " [exception] failed", "stack", "" }, lines);
         }
 
         [Fact]
