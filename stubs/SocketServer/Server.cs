@@ -62,8 +62,8 @@ namespace SocketServer {
                         _clients.Add(client);
                     new Thread(() => Serve(client)) { IsBackground = true }.Start();
                 }
-            } catch (SocketException) {
-                // Stop closed the listener.
+            } catch (Exception) {
+                // Stop closed the listener, during or between accepts.
             }
         }
 
