@@ -23,6 +23,7 @@ namespace TelteVio {
         public string sessionId = "NA";
         public DateTime heartbeat = DateTime.UtcNow;
         public StringBuilder sb = new StringBuilder();
+        public Decoder decoder = Encoding.UTF8.GetDecoder();
     }
     /// <summary>
     /// Async TCP client that frames JSON messages with an &lt;EOF&gt; marker, checks liveness once
@@ -240,8 +241,10 @@ namespace TelteVio {
                 Socket socket = clientInfo.clientSocket;
                 Int32 nReceived = socket.EndReceive(ar);
                 if (nReceived > 0) {
-                    // Incoming bytes are UTF-8, as SendJson's outgoing text is.
-                    clientInfo.sb.Append(Encoding.UTF8.GetString(clientInfo.buffer, 0, nReceived));
+                    // Incoming bytes are UTF-8, as SendJson's outgoing text is; the decoder keeps
+                    // a character whose bytes are split over two reads.
+                    char[] chars = new char[Encoding.UTF8.GetMaxCharCount(nReceived)];
+                    clientInfo.sb.Append(chars, 0, clientInfo.decoder.GetChars(clientInfo.buffer, 0, nReceived, chars, 0));
                     // One read can hold several messages or part of one; each full message up to
                     // <EOF> is taken off the front, and what follows stays in sb for the next
                     // read.

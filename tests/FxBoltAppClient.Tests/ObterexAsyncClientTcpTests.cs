@@ -112,10 +112,15 @@ namespace FxBoltAppClient.Tests {
             client.ConnectToServer("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
             using (TcpClient peer = listener.AcceptTcpClient()) {
                 NetworkStream stream = peer.GetStream();
-                Write(stream, "{\"protocol\":\"a\"}<EOF>{\"protocol\":\"heartbeat_res\"}<EOF>{\"protocol\":\"b\"}<EOF>{\"proto");
+                // The client is receiving once it has sent connect_req.
+                ReadUntil(stream, "connect_req");
+                Write(stream, "{\"protocol\":\"a\"}<EOF>{\"protocol\":\"heartbeat_res\"}<EOF>{\"protocol\":\"b\"}<EOF>{\"protocol\":\"c");
+                // The two bytes of "é" come in two reads.
+                stream.WriteByte(0xC3);
                 Thread.Sleep(200);
-                Write(stream, "col\":\"c\"}<EOF>");
-                foreach (string sName in new[] { "a", "b", "c" })
+                stream.WriteByte(0xA9);
+                Write(stream, "\"}<EOF>");
+                foreach (string sName in new[] { "a", "b", "cé" })
                     Assert.Equal(sName, (string)JObject.Parse((string)Next(events, "message")["message"])["protocol"]);
 
                 Write(stream, "{\"protocol\":\"disconnect_res\",\"reason\":\"maintenance\",\"code\":-1}<EOF>");
