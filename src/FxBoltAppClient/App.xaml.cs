@@ -137,9 +137,8 @@ namespace FxBoltAppClient
             sideWindow.Top = top + 32;
         }
 
-        public void onCustomEvent(string sJsonOrg)
+        public void onCustomEvent(string sJson)
         {
-            string sJson = sJsonOrg.Clone().ToString();
             // Each event runs on its own background thread, so events may be handled concurrently
             // and out of order, and these threads do not keep the process alive at exit.
             Thread thread = new Thread(() =>
