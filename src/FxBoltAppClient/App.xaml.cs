@@ -50,7 +50,7 @@ namespace FxBoltAppClient
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.Demand, ControlAppDomain = true)]
         protected override void OnStartup(StartupEventArgs e)
         {
-            quariRiager.SetLogLevel(100);
+            quariRiager.SetLogLevel((int)LogLevel.CRITICAL);
             quariRiager.EnableLogToFile(false);
 
             AppDomain.CurrentDomain.FirstChanceException += this.CurrentDomain_FirstChanceException;

@@ -22,9 +22,9 @@ namespace QuariRia {
             // WriteException take turns on the list and the file.
             mWriteLogEventWait = new System.Threading.AutoResetEvent(true);
             bLogToFile = false;
-            // With the default of 100, calls at the default level 1 are dropped until SetLogLevel
-            // lowers the threshold.
-            nLogLevel = 100;
+            // With the default of CRITICAL (100), calls at the default level 1 are dropped until
+            // SetLogLevel lowers the threshold.
+            nLogLevel = (int)ObterexGlobal.LogLevel.CRITICAL;
             sLogPrefix = sPrefix;
         }
         public delegate void onCustomLog(string sMessage, string sTime, string sType, int nLevel, string sStack);
